@@ -37,14 +37,14 @@ namespace CommonAnalysisMultimeter
             }
         }
         /// <summary>
-        /// The port is opened before the analyser exists, so bytes that arrive from it in between
-        /// would reach a null multimeterdataanalysis.
+        /// The analyser exists before the port is opened, so bytes that arrive at once have
+        /// somewhere to go.
         /// </summary>
         public DataSendAndRead()
         {
-            LoadBlue4();
             multimeterdataanalysis = new MultimeterAnalysis();
             multimeterdataanalysis.DataChange += new MultimeterAnalysis.DataChangeDelegate(multimeterdataanalysis_DataChange);
+            LoadBlue4();
         }
 
         /// <summary>

@@ -48,14 +48,15 @@ namespace CommonAnalysisMultimeter
                     {
                         byte[] md = new byte[length];
                         buffer.CopyTo(4, md, 0, md.Length);
-                        // The whole buffer is cleared, so any bytes of a following frame in the
-                        // same chunk are lost.
-                        buffer.Clear();
+                        // Only this frame's bytes are removed; a following frame in the same
+                        // chunk is parsed next.
+                        buffer.RemoveRange(0, 4 + length);
                         MultimeterData m = new MultimeterData(md);
                         if (DataChange != null)
                         {
                             DataChange(m);
                         }
+                        ProcessData();
 
                     }
                 }

@@ -322,8 +322,7 @@ namespace CommonAnalysisMultimeter
                     Unit = "A~";
                     data /= 1000;
                     break;
-                // The case label is 91, not 11.
-                case (byte)(91):
+                case (byte)(11):
                     Unit = "mA~";
                     break;
                 case (byte)(12):
