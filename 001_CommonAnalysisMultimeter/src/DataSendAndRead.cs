@@ -76,8 +76,8 @@ namespace CommonAnalysisMultimeter
             silabser.InitPort();
         }
         /// <summary>
-        /// longpress only changes the frame for the commands handled in getCommand; others go out
-        /// the same either way.
+        /// longpress only changes the frame for the button commands, HOLD to Shutdown; others go
+        /// out the same either way.
         /// </summary>
         public void SendCommand(Command command, bool longpress)
         {
@@ -99,8 +99,7 @@ namespace CommonAnalysisMultimeter
             // The payload length byte is always 0x02 below, even when the two 0xFF long-press
             // bytes are appended after the command byte.
             bytes.Add(0x00);
-            // RealtimeData, LowElectricity, SwitchMODE, GetSerialNumber and GetFirmwareVersion
-            // have no case, so they produce only D5 01 00 0D.
+            // RealtimeData and LowElectricity have no case, so they produce only D5 01 00 0D.
             switch (command)
             {
                 case Command.HOLD:
@@ -174,6 +173,12 @@ namespace CommonAnalysisMultimeter
                         bytes.Add(0xFF);
                         bytes.Add(0xFF);
                     }
+                    break;
+                case Command.SwitchMODE:
+                case Command.GetSerialNumber:
+                case Command.GetFirmwareVersion:
+                    bytes.Add(0x02);
+                    bytes.Add((byte)command);
                     break;
             }
             bytes.Add(0x0D);

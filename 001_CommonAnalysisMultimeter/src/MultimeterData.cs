@@ -448,16 +448,18 @@ namespace CommonAnalysisMultimeter
                     break;
                 case (byte)54:
                     Unit = "in²";
+                    // Example: 6.4516 cm² gives 1 in².
+                    data /= 6.4516f;
                     break;
             }
         }
         /// <summary>
         /// Inserts a point decimalPointPosition digits from the right. Example: "000" with 2 gives
-        /// "0.00"; if the position equals the length the point goes first, as ".0".
+        /// "0.00"; if the position equals the length the point goes first, as ".0"; 0 adds no point.
         /// </summary>
         private string mainData(string data, byte decimalPointPosition)
         {
-            if (data.Length > 0 && data.Length >= decimalPointPosition)
+            if (decimalPointPosition > 0 && data.Length >= decimalPointPosition)
             {
                 data = data.Insert(data.Length - decimalPointPosition, ".");
             }
