@@ -183,94 +183,94 @@ namespace CommonAnalysisMultimeter
         {
             switch (b)
             {
-                case (byte)1:
+                case 1:
                     Sign = "Auto";
                     break;
-                case (byte)2:
+                case 2:
                     Sign = "Rel";
                     break;
-                case (byte)3:
+                case 3:
                     Sign = "Max";
                     break;
-                case (byte)4:
+                case 4:
                     Sign = "Min";
                     break;
-                case (byte)5:
+                case 5:
                     Sign = "Pmax";
                     break;
-                case (byte)6:
+                case 6:
                     Sign = "Pmin";
                     break;
-                case (byte)7:
+                case 7:
                     Sign = "G";
                     break;
-                case (byte)8:
+                case 8:
                     Sign = "H";
                     break;
-                case (byte)9:
+                case 9:
                     Sign = "I";
                     break;
-                case (byte)10:
+                case 10:
                     Sign = "J";
                     break;
-                case (byte)11:
+                case 11:
                     Sign = "K";
                     break;
-                case (byte)12:
+                case 12:
                     Sign = "Auto";
                     break;
-                case (byte)13:
+                case 13:
                     Sign = "Auto";
                     break;
-                case (byte)14:
+                case 14:
                     Sign = "Auto";
                     break;
-                case (byte)15:
+                case 15:
                     Sign = "Fast";
                     break;
-                case (byte)16:
+                case 16:
                     Sign = "Slow";
                     break;
-                case (byte)17:
+                case 17:
                     Sign = "Avg";
                     break;
-                case (byte)18:
+                case 18:
                     Sign = "Center";
                     break;
-                case (byte)19:
+                case 19:
                     Sign = "-";
                     break;
 
-                case (byte)20:
-                case (byte)21:
-                case (byte)22:
-                case (byte)23:
+                case 20:
+                case 21:
+                case 22:
+                case 23:
                     break;
-                case (byte)24:
+                case 24:
                     Sign = "TYPE K";
                     break;
-                case (byte)25:
+                case 25:
                     Sign = "TEMP";
                     break;
-                case (byte)26:
+                case 26:
                     Sign = "VEL";
                     break;
-                case (byte)27:
+                case 27:
                     Sign = "LIGHT";
                     break;
-                case (byte)28:
+                case 28:
                     Sign = "RH";
                     break;
-                case (byte)29:
+                case 29:
                     Sign = "FLOW";
                     break;
-                case (byte)30:
+                case 30:
                     Sign = "AREA";
                     break;
-                case (byte)(92):
+                case 92:
                     Sign = "DP";
                     break;
-                case (byte)(93):
+                case 93:
                     Sign = "WB";
                     break;
 
@@ -285,168 +285,168 @@ namespace CommonAnalysisMultimeter
         {
             switch (b)
             {
-                case (byte)1:
+                case 1:
                     Unit = "KV";
                     data /= 1000;
                     break;
-                case (byte)2:
+                case 2:
                     Unit = "V";
                     break;
-                case (byte)3:
+                case 3:
                     Unit = "mV";
                     data *= 1000;
                     break;
-                case (byte)4:
+                case 4:
                     Unit = "A";
                     data /= 1000;
                     break;
-                case (byte)5:
+                case 5:
                     Unit = "mA";
                     break;
-                case (byte)6:
+                case 6:
                     Unit = "μA";
                     data *= 1000;
                     break;
-                case (byte)7:
+                case 7:
                     Unit = "KV~";
                     data /= 1000;
                     break;
-                case (byte)8:
+                case 8:
                     Unit = "V~";
                     break;
-                case (byte)9:
+                case 9:
                     Unit = "mV~";
                     data *= 1000;
                     break;
-                case (byte)10:
+                case 10:
                     Unit = "A~";
                     data /= 1000;
                     break;
-                case (byte)(11):
+                case 11:
                     Unit = "mA~";
                     break;
-                case (byte)(12):
+                case 12:
                     Unit = "μA~";
                     data *= 1000;
                     break;
-                case (byte)(19):
+                case 19:
                     Unit = "MHz";
                     data /= 1000000;
                     break;
-                case (byte)(20):
+                case 20:
                     Unit = "KHz";
                     data /= 1000;
                     break;
-                case (byte)(21):
+                case 21:
                     Unit = "Hz";
                     break;
-                case (byte)(22):
+                case 22:
                     Unit = "MΩ";
                     data /= 1000000;
                     break;
-                case (byte)(23):
+                case 23:
                     Unit = "KΩ";
                     data /= 1000;
                     break;
-                case (byte)(24):
+                case 24:
                     Unit = "Ω";
                     break;
-                case (byte)(25):
+                case 25:
                     Unit = "F";
                     data /= 1000000000;
                     break;
-                case (byte)(26):
+                case 26:
                     Unit = "mF";
                     data /= 1000000;
                     break;
-                case (byte)(27):
+                case 27:
                     Unit = "μF";
                     data /= 1000;
                     break;
-                case (byte)(28):
+                case 28:
                     Unit = "nF";
                     break;
-                case (byte)(29):
+                case 29:
                     Unit = "pF";
                     data *= 1000;
                     break;
-                case (byte)(30):
+                case 30:
                     Unit = "%";
                     break;
-                case (byte)(31):
+                case 31:
                     Unit = "S";
                     break;
-                case (byte)(32):
+                case 32:
                     Unit = "@";
                     break;
-                case (byte)(33):
+                case 33:
                     Unit = "E";
                     break;
-                case (byte)(34):
+                case 34:
                     Unit = "°C";
                     break;
-                case (byte)(35):
+                case 35:
                     Unit = "°F";
                     break;
-                case (byte)(36):
+                case 36:
                     Unit = "K";
                     // Kelvin adds 273.15 to the reported value.
                     data += (float)273.15;
                     break;
-                case (byte)(37):
+                case 37:
                     Unit = "VFD";
                     break;
-                case (byte)38:
+                case 38:
                     Unit = "m/s";
                     break;
-                case (byte)39:
+                case 39:
                     Unit = "km/h";
                     break;
-                case (byte)40:
+                case 40:
                     Unit = "ft/min";
                     break;
-                case (byte)41:
+                case 41:
                     Unit = "MPH";
                     break;
-                case (byte)42:
+                case 42:
                     Unit = "knots";
                     break;
-                case (byte)43:
+                case 43:
                     Unit = "%RH";
                     break;
-                case (byte)44:
+                case 44:
                     Unit = "dBA";
                     break;
-                case (byte)45:
+                case 45:
                     Unit = "dBC";
                     break;
-                case (byte)46:
+                case 46:
                     Unit = "kPa";
                     break;
-                case (byte)47:
+                case 47:
                     Unit = "ms";
                     break;
-                case (byte)48:
+                case 48:
                     Unit = "Lux";
                     break;
-                case (byte)49:
+                case 49:
                     Unit = "FC";
                     break;
-                case (byte)50:
+                case 50:
                     Unit = "CMM";
                     break;
-                case (byte)51:
+                case 51:
                     Unit = "CFM";
                     break;
-                case (byte)52:
+                case 52:
                     Unit = "cm²";
                     break;
-                case (byte)53:
+                case 53:
                     Unit = "ft²";
                     // Example: 930 cm² gives 1 ft².
                     data /= 930;
                     break;
-                case (byte)54:
+                case 54:
                     Unit = "in²";
                     // Example: 6.4516 cm² gives 1 in².
                     data /= 6.4516f;
