@@ -391,7 +391,7 @@ namespace CommonAnalysisMultimeter
                 case 36:
                     Unit = "K";
                     // Kelvin adds 273.15 to the reported value.
-                    data += (float)273.15;
+                    data += 273.15f;
                     break;
                 case 37:
                     Unit = "VFD";

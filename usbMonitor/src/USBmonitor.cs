@@ -116,8 +116,7 @@ namespace usbMonitor
         {
             // Both values stay 0 when no path segment contains "VID".
             int[] returnID = new int[2];
-            char[] myNewLine = { '\\' };
-            string[] ids = s.Split(myNewLine);
+            string[] ids = s.Split('\\');
             for (int i = 0; i < ids.Length; i++)
             {
                 if (ids[i].Contains("VID"))
